@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace KBotTracker
+{
+    public partial class App : Application
+    {
+    }
+}
