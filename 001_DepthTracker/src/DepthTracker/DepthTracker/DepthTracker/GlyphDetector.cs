@@ -42,6 +42,8 @@ namespace DepthTracker
             List<HotZoneSpec> resultList = new List<HotZoneSpec>();
             foreach (var g in extractedGlyphs)
             {
+                if (g.RecognizedGlyph == null)
+                    continue;   // a square matching no glyph of the database
                 // get bounding rectangle of the glyph
                 IntPoint min, max;
                 PointsCloud.GetBoundingRectangle(g.Quadrilateral, out min, out max);
