@@ -34,8 +34,21 @@ namespace Microsoft.Research.Kinect.Audio
         public bool FeatureMode { get; set; }
         public bool AutomaticGainControl { get; set; }
         public SystemMode SystemMode { get; set; }
-        public double SoundSourcePosition { get; private set; }
-        public double SoundSourcePositionConfidence { get; private set; }
+        private readonly object m_Lock = new object();
+        private double m_Position;
+        private double m_Confidence;
+
+        /// <summary>Angle (radians) of the last beam handed in.</summary>
+        public double SoundSourcePosition
+        {
+            get { lock (m_Lock) return m_Position; }
+        }
+
+        /// <summary>Confidence (0 to 1) of the last beam handed in.</summary>
+        public double SoundSourcePositionConfidence
+        {
+            get { lock (m_Lock) return m_Confidence; }
+        }
 
         /// <summary>Starts capture: the stream carries no sound, the beam comes through HandIn.</summary>
         public Stream Start()
@@ -64,8 +77,11 @@ namespace Microsoft.Research.Kinect.Audio
                 started = s_Started.ToArray();
             foreach (KinectAudioSource source in started)
             {
-                source.SoundSourcePosition = angle;
-                source.SoundSourcePositionConfidence = confidence;
+                lock (source.m_Lock)
+                {
+                    source.m_Position = angle;
+                    source.m_Confidence = confidence;
+                }
                 EventHandler<BeamChangedEventArgs> handler = source.BeamChanged;
                 if (handler != null)
                     handler(source, new BeamChangedEventArgs(angle));

@@ -1,4 +1,3 @@
-using System.Threading;
 using System.Threading.Tasks;
 using KSeeM1;
 using Xunit;
@@ -140,7 +139,7 @@ namespace KBot.Tests
         }
 
         [Fact]
-        public void MoveWithWait_ReturnsOnceTheStatusReportsArrived()
+        public async Task MoveWithWait_ReturnsOnceTheStatusReportsArrived()
         {
             using (PtyBoard board = new PtyBoard())
             using (RobotController robot = Open(board))
@@ -154,7 +153,7 @@ namespace KBot.Tests
                 Assert.False(move.IsCompleted);
 
                 board.Reply(">RKTS\r", "<RK90,1,60,0,50,50,1");
-                Assert.True(move.Wait(3000));
+                Assert.Same(move, await Task.WhenAny(move, Task.Delay(3000)));
                 Assert.True(robot.HasArrived);
             }
         }
