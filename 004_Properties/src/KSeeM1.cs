@@ -343,6 +343,7 @@ namespace KSeeM1
                     NavigateStack();
                     break;
                 case RobotMode.FollowMe:
+                    FollowStack();
                     break;
                 default:
                     PowerDown();
@@ -369,6 +370,33 @@ namespace KSeeM1
 
             NavRoute();
 
+        }
+
+        //***********************************************************************************
+        private void FollowStack()
+        {
+            if (SeeGlyph())
+                return;
+
+            if (Blocked(false))
+                return;
+
+            // glyph close: stop and wait for it to move on
+            HotZoneSpec? glyph = GetGlyphBearing();
+            if (glyph.HasValue && glyph.Value.Distance < 900)
+            {
+                m_KSeeController.Halt();
+                return;
+            }
+
+            if (Move())
+                return;
+
+            if (Avoid())
+                return;
+
+            if (glyph.HasValue)
+                GotoGlyph(glyph.Value);
         }
 
         // *******************************************************************

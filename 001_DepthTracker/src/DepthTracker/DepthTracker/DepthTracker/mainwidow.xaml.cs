@@ -123,6 +123,8 @@ namespace DepthTracker
         private void cbUsingZoom_Click(object sender, RoutedEventArgs e)
         {
             m_UsingZoom = cbUsingZoom.IsChecked.Value;
+            if (m_Mode == ScanMode.Corridor)
+                this.SetupCorridorFinder();
         }
 
         private void rbCorridor_Checked(object sender, RoutedEventArgs e)
@@ -271,7 +273,7 @@ namespace DepthTracker
             m_Mode = ScanMode.Corridor;
 
             double distance = 850;
-            if (cbUsingZoom.IsChecked.Value)
+            if (m_UsingZoom)
                 distance = 1200;
 
             m_CorridorFinder = new CorridorFinder(20, 30, 40, 800, distance);
