@@ -190,6 +190,17 @@ namespace KBot.Tests
         }
 
         [Fact]
+        public void CameraTilt_StartsAtTheWindowsAngle_SetCameraAngleTilts()
+        {
+            WithCortex((board, cortex) =>
+            {
+                Assert.Equal(5, Runtime.Kinects[0].NuiCamera.ElevationAngle);
+                cortex.SetCameraAngle(-10);
+                Assert.Equal(-10, Runtime.Kinects[0].NuiCamera.ElevationAngle);
+            });
+        }
+
+        [Fact]
         public void Dispose_EndsTheTrackingAndClosesThePort()
         {
             WithCortex((board, cortex) =>
