@@ -26,6 +26,7 @@ namespace KBotControllerExample
                 Console.WriteLine("Forward 50 cm at speed 60...");
                 while (bot.UpdateStatus() && !bot.HasArrived)
                     Thread.Sleep(100);
+                bot.UpdateSensorData();
                 PrintTelemetry(bot);
 
                 bot.TurnLeft(90);
