@@ -2,8 +2,9 @@
 // ">RK<code>\r" commands of the three K-Bot programs from the state those commands set.
 //   KBotBoard <port> <IR left> <IR center> <IR right> <ping left> <ping center> <ping right>
 // Commands: P1/p1 power, S<n> speed, FW forward, BK reverse, FX<cm>/BX<cm> move a distance (10 ms a cm;
-// the wheel counts move and the arrived flag rises when it ends), HL/EH halt, LX<n>/RX<n> spin left/right,
-// KX<n> Kinect position, M1/m1 sensor scan on/off (off: distances read 0).
+// the wheel counts move and the arrived flag rises when it ends), LX<n>/RX<n> spin n degrees left/right
+// (10 ms a degree; the wheel counts stay, the arrived flag rises when it ends), HL/EH halt (cuts a move or
+// spin short), KX<n> Kinect position, M1/m1 sensor scan on/off (off: distances read 0).
 // Telemetry: T1 -> IR left, IR right, ping left, ping center, ping right;
 //            T2 -> Kinect, power, speed, direction, wheel left, wheel right, arrived;
 //            TS -> as T2 with the right wheel first; TC/TL/TR/TN -> IR left, IR center, IR right, that ping
@@ -27,7 +28,8 @@ namespace KBotBoard
         private int m_WheelRight;
         private bool m_Arrived;
         private bool m_SensorScan = true;
-        private int m_MoveDistance;            // signed cm of the move under way, 0 when none
+        private bool m_Moving;                 // a move or spin of set length is under way
+        private int m_MoveDistance;            // signed cm the wheels turn in it (0 for a spin)
         private DateTime m_MoveEnds;
 
         public Board(int[] distances)
@@ -49,14 +51,14 @@ namespace KBotBoard
             {
                 case "P1": m_Power = true; break;
                 case "p1": m_Power = false; break;
-                case "FW": Drive(Direction.Forward, 0); break;
-                case "BK": Drive(Direction.Reverse, 0); break;
-                case "FX": Drive(Direction.Forward, value); break;
-                case "BX": Drive(Direction.Reverse, -value); break;
+                case "FW": Drive(Direction.Forward, 0, 0); break;
+                case "BK": Drive(Direction.Reverse, 0, 0); break;
+                case "FX": Drive(Direction.Forward, value, value); break;
+                case "BX": Drive(Direction.Reverse, -value, value); break;
                 case "HL":
-                case "EH": Drive(Direction.Halt, 0); break;
-                case "LX": Drive(Direction.SpinCCW, 0); break;
-                case "RX": Drive(Direction.SpinCW, 0); break;
+                case "EH": Drive(Direction.Halt, 0, 0); break;
+                case "LX": Drive(Direction.SpinCCW, 0, value); break;
+                case "RX": Drive(Direction.SpinCW, 0, value); break;
                 case "KX": m_KinectPos = value; break;
                 case "M1": m_SensorScan = true; break;
                 case "m1": m_SensorScan = false; break;
@@ -75,18 +77,20 @@ namespace KBotBoard
             return null;
         }
 
-        private void Drive(Direction direction, int distance)
+        /// <summary>Starts driving for length cm or degrees (10 ms each); 0 drives on until the next drive command.</summary>
+        private void Drive(Direction direction, int distance, int length)
         {
             EndMove(true);
             m_Direction = direction;
+            m_Moving = length > 0;
             m_MoveDistance = distance;
-            m_MoveEnds = DateTime.Now.AddMilliseconds(Math.Abs(distance) * 10);
+            m_MoveEnds = DateTime.Now.AddMilliseconds(length * 10);
         }
 
         /// <summary>Ends the move under way once its time is up, or at once when cut short.</summary>
         private void EndMove(bool cutShort)
         {
-            if (m_MoveDistance == 0 || (!cutShort && DateTime.Now < m_MoveEnds))
+            if (!m_Moving || (!cutShort && DateTime.Now < m_MoveEnds))
                 return;
             if (!cutShort)
             {
@@ -95,7 +99,7 @@ namespace KBotBoard
                 m_Arrived = true;
                 m_Direction = Direction.Halt;
             }
-            m_MoveDistance = 0;
+            m_Moving = false;
         }
 
         private int TakeArrived()
