@@ -55,6 +55,7 @@ namespace KSeeM1 {
 
 
 			List<ExtractedGlyphData> glyphsData = m_Recognizer.FindGlyphs(videoBitmap);
+			videoBitmap.Dispose();
 			List<HotZoneSpec> glyphs = new List<HotZoneSpec>();
 			foreach (ExtractedGlyphData glyphData in glyphsData) {
 				IntPoint minXY, maxXY;
@@ -80,7 +81,7 @@ namespace KSeeM1 {
 
 			int pixelStep = imageColor.Image.Width / imageDepth.Image.Width;
 
-			int x = ((int)hz.Center.X) / pixelStep;
+			int x = (imageColor.Image.Width - 1 - (int)hz.Center.X) / pixelStep;    // hz is in the mirrored picture, the depth frame is not
 			int y = ((int)hz.Center.Y) / pixelStep;
 
 			// Grab Depth Value

@@ -450,9 +450,13 @@ namespace KSeeM1
             m_HasArrived = false;
             System.Threading.Thread.Sleep(500);    // Need to wait to make sure Robot physically started moving
 
+            DateTime lastReply = DateTime.Now;
             while (!m_HasArrived)
             {
-                UpdateStatus();
+                if (UpdateStatus())
+                    lastReply = DateTime.Now;
+                else if (DateTime.Now - lastReply > TimeSpan.FromSeconds(5))
+                    return;     // Robot no longer answers: stop waiting, HasArrived stays false
                 System.Threading.Thread.Sleep(50);
             }
 

@@ -65,15 +65,21 @@ namespace KBot.Tests
         {
             ImageFrame frame = Frames.Depth(2000);
             Frames.SetDepth(frame, 5, 30, 1000);    // Left only (900..1400)
+            Frames.SetDepth(frame, 6, 30, 1000);
             Frames.SetDepth(frame, 40, 30, 900);    // CenterLeft and CenterRight share column 40 (800..1000)
             ObstacleDetector detector = NewObstacleDetector();
+            detector.Process(frame);                // the counts start again with each frame
             List<ObstacleDetector.ScanResult> hits = new List<ObstacleDetector.ScanResult>();
             detector.Scan += r => { if (r.Hit) hits.Add(r); };
 
             List<HotZoneSpec> zones = detector.Process(frame);
 
             Assert.Equal(new[] { "Left", "CenterLeft", "CenterRight" }, zones.Select(z => z.Name));
-            Assert.Equal(new[] { 5.0, 40.0 }, hits.Select(h => h.X));
+            Assert.Equal(new[] { 5.0, 6.0, 40.0 }, hits.Select(h => h.X));
+            // hits over the zone's area, (15 + 1) x (20 + 1) and (25 + 1) x (25 + 1)
+            double[] percents = { 2.0 / 336 * 100, 1.0 / 676 * 100, 1.0 / 676 * 100, 0 };
+            Assert.Equal(percents.Take(3), zones.Select(z => z.HitPercent));
+            Assert.Equal(percents, detector.HotZones.Select(z => z.HitPercent));
         }
 
         [Fact]

@@ -77,7 +77,8 @@ namespace KBot.Tests
         public void KSeeM1_Distance_IsTheDepthAtTheGlyphCentre()
         {
             ImageFrame depth = Frames.Depth(2000);
-            Frames.SetDepth(depth, 159 / 8, 239 / 8, 1234);   // U's centre (159.5, 239.5) in the 80x60 frame
+            // U's centre (159.5, 239.5) in the mirrored picture is (480, 239) in the camera's, (60, 29) in the 80x60 frame
+            Frames.SetDepth(depth, 60, 29, 1234);
             KSeeM1.GlyphDetector detector = NewKSeeM1Detector();
 
             List<KSeeM1.HotZoneSpec> glyphs = detector.LocateAllGlyphs(ThreeGlyphs(), depth, 90);

@@ -155,6 +155,12 @@ namespace KBot.Tests
                 board.Reply(">RKTS\r", "<RK90,1,60,0,50,50,1");
                 Assert.Same(move, await Task.WhenAny(move, Task.Delay(3000)));
                 Assert.True(robot.HasArrived);
+
+                // a board that stops answering ends the wait, not arrived
+                board.Reply(">RKTS\r", null);
+                move = Task.Run(() => robot.MoveForward(50, true));
+                Assert.Same(move, await Task.WhenAny(move, Task.Delay(10000)));
+                Assert.False(robot.HasArrived);
             }
         }
     }

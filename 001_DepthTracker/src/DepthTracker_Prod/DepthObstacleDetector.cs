@@ -206,7 +206,7 @@ namespace DepthTracker {
 
 
 
-    public struct HotZoneSpec {
+    public class HotZoneSpec {
 
 
 

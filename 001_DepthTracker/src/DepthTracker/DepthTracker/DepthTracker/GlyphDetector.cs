@@ -38,6 +38,7 @@ namespace DepthTracker
                         
             // Search for the glyphs in the Bitmap image
             List<ExtractedGlyphData> extractedGlyphs = m_Recognizer.FindGlyphs(bitmap);
+            bitmap.Dispose();
 
             List<HotZoneSpec> resultList = new List<HotZoneSpec>();
             foreach (var g in extractedGlyphs)
