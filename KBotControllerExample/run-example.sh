@@ -8,7 +8,7 @@ trap 'kill $(jobs -p) 2>/dev/null || true; rm -rf "$work"' EXIT
 
 gcc -shared -fPIC -o "$work/ptyshim.so" "$root/stubs/ptyshim/ptyshim.c" -ldl
 dotnet build -nologo -v q "$root/stubs/KBotBoard/KBotBoard.csproj" -o "$work/board"
-dotnet build -nologo -v q "$root/002_KBotController/src/KBotController/KBotControllerExample/KBotControllerExample.csproj" -o "$work/example"
+dotnet build -nologo -v q "$root/KBotControllerExample/KBotControllerExample.csproj" -o "$work/example"
 
 socat pty,raw,echo=0,link="$work/board.tty" pty,raw,echo=0,link="$work/kbot.tty" &
 while [ ! -e "$work/board.tty" ] || [ ! -e "$work/kbot.tty" ]; do sleep 0.1; done
