@@ -83,9 +83,9 @@ namespace KSeeM1
         private int m_TotalFrames = 0;
         private int m_LastFrames = 0;
         private DateTime m_LastTime = DateTime.MaxValue;
-        private int m_TotalFrames2 = 0;
-        private int m_LastFrames2 = 0;
-        private DateTime m_LastTime2 = DateTime.MaxValue;
+        private int m_TrackingTotalFrames = 0;
+        private int m_TrackingLastFrames = 0;
+        private DateTime m_TrackingLastTime = DateTime.MaxValue;
         private int m_TrackingFrameRate;
 
         //***********************************************************************************
@@ -165,7 +165,7 @@ namespace KSeeM1
             SetupGlyphDetector();
 
             // Setup tracking task
-            m_LastTime = m_LastTime2 = DateTime.Now;
+            m_LastTime = m_TrackingLastTime = DateTime.Now;
             m_TrackingTaskCancel = new CancellationTokenSource();
             m_TrackingTask = new Task(GlyphTracker, m_TrackingTaskCancel.Token);
             m_TrackingTask.Start();
@@ -934,13 +934,13 @@ namespace KSeeM1
         //***********************************************************************************
         private void CalcTrackingFrameRate()
         {
-            m_TotalFrames2++;
+            m_TrackingTotalFrames++;
             DateTime currentTime = DateTime.Now;
-            if (currentTime.Subtract(m_LastTime2) > TimeSpan.FromSeconds(1))
+            if (currentTime.Subtract(m_TrackingLastTime) > TimeSpan.FromSeconds(1))
             {
-                int frames = m_TotalFrames2 - m_LastFrames2;
-                m_LastFrames2 = m_TotalFrames2;
-                m_LastTime2 = currentTime;
+                int frames = m_TrackingTotalFrames - m_TrackingLastFrames;
+                m_TrackingLastFrames = m_TrackingTotalFrames;
+                m_TrackingLastTime = currentTime;
                 m_TrackingFrameRate = frames;
             }
         }
