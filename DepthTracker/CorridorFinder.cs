@@ -65,7 +65,7 @@ namespace DepthTracker {
 
 
 
-            HotZoneSpec centerPos;
+            HotZoneSpec centerZone;
 
             HotZoneSpec leftZone;
 
@@ -73,9 +73,9 @@ namespace DepthTracker {
 
 
 
-            centerPos = new HotZoneSpec("Center", firstPos, m_Corridor.Rectangle.Y, m_Corridor.Rectangle.Width, m_Corridor.Rectangle.Height, m_Corridor.MinZ, m_Corridor.MaxZ);
+            centerZone = new HotZoneSpec("Center", firstPos, m_Corridor.Rectangle.Y, m_Corridor.Rectangle.Width, m_Corridor.Rectangle.Height, m_Corridor.MinZ, m_Corridor.MaxZ);
 
-            if (CheckCorridor(centerPos, imageFrame) == 0) {
+            if (CheckCorridor(centerZone, imageFrame) == 0) {
 
                 return firstPos + halfCorridorZoneWidth;
 
@@ -157,13 +157,7 @@ namespace DepthTracker {
 
             for (int y = 0; y < height; y++) {
 
-                int rowIndex = y * width;
-
-
-
                 for (int x = 0; x < width; x++) {
-
-                    int index = (x + rowIndex) * 4;
 
                     int distance = GetDistance(bits[dataIndex], bits[dataIndex + 1]);
 
@@ -249,13 +243,7 @@ namespace DepthTracker {
 
             for (int y = 0; y < height; y++) {
 
-                int rowIndex = y * width;
-
-
-
                 for (int x = 0; x < width; x++) {
-
-                    int index = (x + rowIndex) * 4;
 
                     int distance = GetDistance(bits[dataIndex], bits[dataIndex + 1]);
 

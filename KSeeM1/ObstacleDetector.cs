@@ -50,13 +50,9 @@ namespace KSeeM1 {
 			//on every pixel
 			int index = 0;
 			for (int y = 0; y < imageFrameHeight; y++) {
-				int heightOffset = y * imageFrameWidth;
-
 				for (int x = 0; x < imageFrameWidth; x++) {
-					int offset = ((x + heightOffset) * 4); //jump to next X index
-
 					int distance = GetDistance(depth[index], depth[index + 1]);
-					bool hixHot = false;
+					bool hit = false;
 
 					//search for hot pixels
 					foreach (HotZoneSpec hz in m_HotZones) {
@@ -64,7 +60,7 @@ namespace KSeeM1 {
 
 						//If pixel is in hotzone then check for zone hit
 						if (hotZone.Contains(x, y, distance)) {
-							hixHot = true;
+							hit = true;
 
 							//If hot zone not already hit then add to list
 							if (!hitHotZones.Contains(hotZone)) hitHotZones.Add(hotZone);
@@ -77,7 +73,7 @@ namespace KSeeM1 {
 							X = x, 
 							Y = y, 
 							Distance = distance, 
-							Hit = hixHot,
+							Hit = hit,
 							ImageFrameWidth = imageFrame.Image.Width,
 							ImageFrameHeight = imageFrame.Image.Height
 
@@ -99,7 +95,7 @@ namespace KSeeM1 {
 
 		private int GetDistance(byte firstFrame, byte secondFrame) {
 #pragma warning disable 675
-			int distance = (int)(firstFrame | secondFrame << 8);
+			int distance = firstFrame | secondFrame << 8;
 #pragma warning restore 675
 			return distance;
 		}
