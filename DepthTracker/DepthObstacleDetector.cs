@@ -108,13 +108,7 @@ namespace DepthTracker {
 
             for (int y = 0; y < height; y++) {
 
-                int rowIndex = y * width;
-
-
-
                 for (int x = 0; x < width; x++) {
-
-                    int index = (x + rowIndex) * 4;
 
                     int distance = GetDistance(bits[dataIndex], bits[dataIndex + 1]);
 

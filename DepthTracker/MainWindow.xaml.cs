@@ -33,7 +33,7 @@ namespace DepthTracker
         //////////////////////////////////////////////////////////////////////
         private const float MinDepthDistance = 800;
         private const float MaxDepthDistance = 4000;
-        private const float MaxDepthDistanceOffset = 3200; // Max Distance - Min Distance
+        private const float MaxDepthDistanceOffset = MaxDepthDistance - MinDepthDistance;
  
         //////////////////////////////////////////////////////////////////////
         // Private Members
@@ -172,7 +172,7 @@ namespace DepthTracker
                     return;
 
                 case ScanMode.Obstacle:
-                    List<HotZoneSpec> hotZones = m_ObstacleDetector.Process(e.ImageFrame);
+                    m_ObstacleDetector.Process(e.ImageFrame);
                     break;
 
                 case ScanMode.Corridor:

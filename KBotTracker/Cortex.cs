@@ -115,7 +115,7 @@ namespace KBotTracker
             // Start the task that handles visual tracking.
             SetKinectPosition(90);
             m_TrackingTaskCancel = new System.Threading.CancellationTokenSource();
-            m_TrackingTask = new Task(VisualTracking, m_TrackingTaskCancel.Token); ;
+            m_TrackingTask = new Task(VisualTracking, m_TrackingTaskCancel.Token);
             m_TrackingTask.Start();
 
             /*
@@ -363,11 +363,10 @@ namespace KBotTracker
         /// <param name="pos">Specifies the new position/direction/bearing of the Kinect Sensor.</param>
         private void SetKinectPosition(int pos)
         {
-            int newPos = pos;
             int timeToSleep = Math.Abs(m_CurrentKinectPos - pos) * 3;   // 3 ms per degree of rotation.
-            m_CurrentKinectPos = newPos;
+            m_CurrentKinectPos = pos;
 
-            int bearing = Math.Max(0, Math.Min(newPos, 180)); // clamp to 0 to 180
+            int bearing = Math.Max(0, Math.Min(pos, 180)); // clamp to 0 to 180
             m_KBot.SetKinectPosition(bearing);
             System.Threading.Thread.Sleep(timeToSleep);
         }

@@ -89,14 +89,9 @@ namespace KSeeM1
             for (int depthY = 0; depthY < depthHeight; depthY++)
             {
 
-                int scanLine = depthY * depthWidth;
-
                 for (int depthX = 0; depthX < depthWidth; depthX++)
                 {
                     
-                    // Each pixel is made of 2 spots in array
-                    int offset = (depthX + scanLine) * 4;
-
                     // Calculate depth info from two bytes
                     int depthInfo = GetDistance(depthFrame[frameCounter], depthFrame[frameCounter + 1]);
 
@@ -133,14 +128,9 @@ namespace KSeeM1
             for (int depthY = 0; depthY < depthHeight; depthY++)
             {
 
-                int scanLine = depthY * depthWidth;
-
                 for (int depthX = 0; depthX < depthWidth; depthX++)
                 {
                     
-                    // Each pixel is made of 2 spots in array
-                    int offset = (depthX + scanLine) * 4;
-
                     // Calculate depth info from two bytes
                     int depthInfo = GetDistance(depthFrame[frameCounter], depthFrame[frameCounter + 1]);
 

@@ -93,7 +93,7 @@ namespace KSeeM1 {
 
 		private int GetDistance(byte firstFrame, byte secondFrame) {
 #pragma warning disable 675
-			int distance = (int)(firstFrame | secondFrame << 8);
+			int distance = firstFrame | secondFrame << 8;
 #pragma warning restore 675
 			return distance;
 		}

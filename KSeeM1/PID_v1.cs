@@ -51,7 +51,7 @@ namespace KSeeM1
          *   pid Output needs to be computed.  returns the output when it is computed,
          *   null when nothing has been done.
          **********************************************************************************/
-        public double? Compute(double myInput)
+        public double? Compute(double input)
         {
 
             long now = DateTime.Now.Ticks;
@@ -60,8 +60,6 @@ namespace KSeeM1
             {
 
                 // Compute all the working error variables
-                double input = myInput;
-
                 double error = m_SetPoint - input;
                 m_ITerm += (m_Ki * error);
                 if (m_ITerm > m_OutMax) m_ITerm = m_OutMax;
@@ -108,7 +106,7 @@ namespace KSeeM1
         {
             if (Kp < 0 || Ki<0 || Kd < 0) return;
 
-            double SampleTimeInSec = ((double)m_SampleTime) / 10000000L;
+            double SampleTimeInSec = ((double)m_SampleTime) / TimeSpan.TicksPerSecond;
             m_Kp = Kp;
             m_Ki = Ki * SampleTimeInSec;
             m_Kd = Kd / SampleTimeInSec;
@@ -129,7 +127,7 @@ namespace KSeeM1
             if (NewSampleTime > 0)
             {
                 double ratio = (double)(NewSampleTime * TicksPerMillisecond)
-                                / (double)m_SampleTime;
+                                / m_SampleTime;
                 m_Ki *= ratio;
                 m_Kd /= ratio;
                 m_SampleTime = NewSampleTime * TicksPerMillisecond;
