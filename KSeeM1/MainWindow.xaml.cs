@@ -243,7 +243,7 @@ namespace KSeeM1
         //***********************************************************************************
         private void btnNavRoute_Click(object sender, RoutedEventArgs e)
         {
-            if(SaveMotionParameters())
+            if(m_KSeeController != null && SaveMotionParameters())
             {
                 btnNavRoute.Focus();
                 btnFollowMe.IsChecked = false;
@@ -254,7 +254,7 @@ namespace KSeeM1
         //***********************************************************************************
         private void btnFollowMe_Click(object sender, RoutedEventArgs e)
         {
-            if(SaveMotionParameters())
+            if(m_KSeeController != null && SaveMotionParameters())
             {
                 btnNavRoute.IsChecked = false;
                 btnFollowMe.Focus();
@@ -762,8 +762,9 @@ namespace KSeeM1
         //***********************************************************************************
         private void DisplayTelemetryData()
         {
-            if (m_GlyphBearing != null)
-                txtGlyphBearing.Text = ((HotZoneSpec)m_GlyphBearing).RobotBearing.ToString() + ", " + ((HotZoneSpec)m_GlyphBearing).Distance.ToString();
+            HotZoneSpec? glyphBearing = GetGlyphBearing();
+            if (glyphBearing != null)
+                txtGlyphBearing.Text = ((HotZoneSpec)glyphBearing).RobotBearing.ToString() + ", " + ((HotZoneSpec)glyphBearing).Distance.ToString();
             else
                 txtGlyphBearing.Text = "No Glyph";
             if(m_KSeeController != null)
@@ -784,14 +785,15 @@ namespace KSeeM1
         {
             if (m_KSeeController != null)
             {
-                if(m_GlyphBearing == null)
-                    SetThumbData(slBearing, Brushes.White, Brushes.Red, m_GlyphBearing);
+                HotZoneSpec? glyphBearing = GetGlyphBearing();
+                if(glyphBearing == null)
+                    SetThumbData(slBearing, Brushes.White, Brushes.Red, glyphBearing);
                 else
-                    SetThumbData(slBearing, Brushes.Black, Brushes.Lime, m_GlyphBearing);
+                    SetThumbData(slBearing, Brushes.Black, Brushes.Lime, glyphBearing);
                 pbLeftIR.Maximum = m_KSeeController.MaxDistanceIR;
-                pbLeftPing.Maximum = m_KSeeController.MaxDistanceIR;
+                pbLeftPing.Maximum = m_KSeeController.MaxDistancePing;
                 pbCenterIR.Maximum = m_KSeeController.MaxDistanceIR;
-                pbRightPing.Maximum = m_KSeeController.MaxDistanceIR;
+                pbRightPing.Maximum = m_KSeeController.MaxDistancePing;
                 pbRightIR.Maximum = m_KSeeController.MaxDistanceIR;
                 txtLeftIR.Text = m_KSeeController.IRLeft.ToString();
                 txtLeftPing.Text = m_KSeeController.PingLeft.ToString();

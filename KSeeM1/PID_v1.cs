@@ -16,7 +16,7 @@ namespace KSeeM1
 
         private long m_LastTime;
         private double m_ITerm;
-        private double m_LastInput;
+        private double? m_LastInput;   // null until the first computation
         private long m_SampleTime;
         private double m_OutMin;
         private double m_OutMax;
@@ -65,7 +65,7 @@ namespace KSeeM1
                 if (m_ITerm > m_OutMax) m_ITerm = m_OutMax;
                 else if (m_ITerm < m_OutMin) m_ITerm = m_OutMin;
 
-                double dInput = (input - m_LastInput);
+                double dInput = (input - (m_LastInput ?? input));
 
                 // Compute PID output
                 double output = m_Kp * error + m_ITerm - m_Kd * dInput;
@@ -355,9 +355,10 @@ namespace KSeeM1
         public void SetKinectPosition(int pos)
         {
             if ((pos >= 0) && (pos <= 180))    // Valid range depends on hardware position
+            {
                 SendCommand("KX" + pos.ToString());
-
-            m_KinectPos = pos;
+                m_KinectPos = pos;
+            }
         }
 
         public bool UpdateSensorData(Ping ping)

@@ -22,7 +22,7 @@ namespace KBot.Tests
         {
             PID avoid = NewAvoid();
 
-            Assert.Equal(40, avoid.Compute(20).Value, 6);       // 2 x (60 - 20) - 0.2 / 0.1 s x (20 - 0)
+            Assert.Equal(80, avoid.Compute(20).Value, 6);       // 2 x (60 - 20), no derivative on the first input
             Assert.Null(avoid.Compute(20));
             Thread.Sleep(120);
             Assert.Equal(80, avoid.Compute(20).Value, 6);       // the input did not change
@@ -31,9 +31,9 @@ namespace KBot.Tests
         [Fact]
         public void Compute_ClampsToTheOutputLimits()
         {
-            Assert.Equal(0, NewAvoid().Compute(50).Value, 6);          // 20 - 100
-            Assert.Equal(-100, NewGotoGlyph().Compute(60).Value, 6);   // -60 - 60
-            Assert.Equal(100, NewGotoGlyph().Compute(-60).Value, 6);
+            Assert.Equal(0, NewAvoid().Compute(100).Value, 6);         // 2 x (60 - 100)
+            Assert.Equal(-100, NewGotoGlyph().Compute(150).Value, 6);  // -150
+            Assert.Equal(100, NewGotoGlyph().Compute(-150).Value, 6);
         }
 
         [Fact]
@@ -42,7 +42,7 @@ namespace KBot.Tests
             PID gotoGlyph = NewGotoGlyph();
             gotoGlyph.SetControllerDirection(PID.Direction.Reverse);
 
-            Assert.Equal(-30, gotoGlyph.Compute(-15).Value, 6);        // direct: 15 + 15
+            Assert.Equal(-15, gotoGlyph.Compute(-15).Value, 6);        // direct: 15
         }
 
         [Fact]
@@ -50,13 +50,13 @@ namespace KBot.Tests
         {
             PID limits = NewGotoGlyph();
             limits.SetOutputLimits(50, 50);
-            Assert.Equal(100, limits.Compute(-60).Value, 6);
+            Assert.Equal(100, limits.Compute(-150).Value, 6);
 
             PID tunings = NewGotoGlyph();
             tunings.SetTunings(-1, 0, 0);
             tunings.SetTunings(1, -1, 0);
             tunings.SetTunings(1, 0, -1);
-            Assert.Equal(30, tunings.Compute(-15).Value, 6);
+            Assert.Equal(15, tunings.Compute(-15).Value, 6);
         }
     }
 }

@@ -44,6 +44,7 @@ namespace KBot.Tests
                 robot.SetKinectPosition(0);
                 robot.SetKinectPosition(180);
                 robot.SetKinectPosition(181);
+                Assert.Equal(180, robot.KinectPosition);            // the last position sent
 
                 Assert.Equal(new[]
                 {
