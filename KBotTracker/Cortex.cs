@@ -147,6 +147,7 @@ namespace KBotTracker
                 {
                     // Stop the visual tracking task.
                     m_TrackingTaskCancel.Cancel();
+                    Task.WaitAny(m_TrackingTask);   // let it end before what it uses goes (WaitAny does not rethrow its failure)
                     
                     // Stop the audio tracking thread.
                     m_StopAudioTracking = true;
@@ -155,8 +156,9 @@ namespace KBotTracker
                     // Dispose of the KBot controller.
                     m_KBot.Dispose();
 
-                    // Dispose of the Kinect NUI.
-                    m_NUI.Uninitialize();
+                    // Dispose of the Kinect NUI, if the tracking task got it.
+                    if (m_NUI != null)
+                        m_NUI.Uninitialize();
                 }
             }
             m_Disposed = true;
@@ -227,7 +229,8 @@ namespace KBotTracker
 
         public void SetCameraAngle(int tilt)
         {
-            m_NUI.NuiCamera.ElevationAngle = tilt;
+            if (m_NUI != null)      // null until the tracking task has got the sensor, and when there is none
+                m_NUI.NuiCamera.ElevationAngle = tilt;
         }
         #endregion Controller Methods
 
@@ -363,10 +366,10 @@ namespace KBotTracker
         /// <param name="pos">Specifies the new position/direction/bearing of the Kinect Sensor.</param>
         private void SetKinectPosition(int pos)
         {
-            int timeToSleep = Math.Abs(m_CurrentKinectPos - pos) * 3;   // 3 ms per degree of rotation.
-            m_CurrentKinectPos = pos;
-
             int bearing = Math.Max(0, Math.Min(pos, 180)); // clamp to 0 to 180
+            int timeToSleep = Math.Abs(m_CurrentKinectPos - bearing) * 3;   // 3 ms per degree of rotation.
+            m_CurrentKinectPos = bearing;
+
             m_KBot.SetKinectPosition(bearing);
             System.Threading.Thread.Sleep(timeToSleep);
         }

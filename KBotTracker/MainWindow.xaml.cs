@@ -132,18 +132,17 @@ namespace KBotTracker
 
         private void VisualTrackHandler(Cortex.TrackingResult result)
         {
-            m_Result = result;
-            Dispatcher.BeginInvoke(new ThreadStart(TrackHandlerDisplay));
+            Dispatcher.BeginInvoke(new Action<Cortex.TrackingResult>(TrackHandlerDisplay), result);
         }
 
         private void AudioTrackHandler(Cortex.TrackingResult result)
         {
-            m_Result = result;
-            Dispatcher.BeginInvoke(new ThreadStart(TrackHandlerDisplay));
+            Dispatcher.BeginInvoke(new Action<Cortex.TrackingResult>(TrackHandlerDisplay), result);
         }
 
-        private void TrackHandlerDisplay()
+        private void TrackHandlerDisplay(Cortex.TrackingResult result)
         {
+            m_Result = result;  // handed over to the UI thread, which alone reads it
             // Update display
             if (m_Result.ResultType == Cortex.TrackingMode.Visual)
             {

@@ -123,7 +123,7 @@ namespace KBot.Tests
                     Assert.Equal(expected, Track(Person(-0.5f, 2.0f), Cortex.TrackStatus.Tracking).Bearing);
                     Assert.True(board.WaitFor(">RKKX" + System.Math.Min(expected, 180) + "\r"));
                 }
-                Assert.Equal(210, cortex.CurrentServoPos);
+                Assert.Equal(180, cortex.CurrentServoPos);
             });
         }
 
@@ -205,9 +205,10 @@ namespace KBot.Tests
         {
             WithCortex((board, cortex) =>
             {
+                cortex.CurrentTrackingMode = Cortex.TrackingMode.Visual;      // the task waits for skeleton frames
                 cortex.Dispose();
 
-                Assert.True(TrackingTask(cortex).Wait(5000));                 // the tracking task ended
+                Assert.True(TrackingTask(cortex).IsCompleted);                // Dispose waited for the tracking task
                 Assert.False(KinectAudioSource.HandIn(0, 0));                  // the audio thread stopped its source
                 Assert.Equal(KinectStatus.Disconnected, Runtime.Kinects[0].Status);
                 board.Take(100, 0);
