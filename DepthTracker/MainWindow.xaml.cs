@@ -74,6 +74,7 @@ namespace DepthTracker
             }
             catch (InvalidOperationException)
             {
+                m_NUI = null;
                 System.Windows.MessageBox.Show("Runtime initialization failed. Please make sure Kinect device is plugged in.");
                 return;
             }
@@ -114,7 +115,8 @@ namespace DepthTracker
 
         private void btnTilt_Click(object sender, RoutedEventArgs e)
         {
-            m_NUI.NuiCamera.ElevationAngle = (int)slTilt.Value;
+            if (m_NUI != null)
+                m_NUI.NuiCamera.ElevationAngle = (int)slTilt.Value;
 
             Properties.Settings.Default.CameraAngle = slTilt.Value;
             Properties.Settings.Default.Save();
@@ -244,7 +246,7 @@ namespace DepthTracker
 
         public byte CalculateIntensityFromDepth(double distance)
         {
-            return distance == 0 ? (byte)0 : (byte)(255 - (255 * Math.Max(distance - MinDepthDistance, 0) / (MaxDepthDistanceOffset)));
+            return distance == 0 ? (byte)0 : (byte)(255 - (255 * Math.Min(Math.Max(distance - MinDepthDistance, 0), MaxDepthDistanceOffset) / (MaxDepthDistanceOffset)));
         }
 
         private void SetupObstacleDetector()

@@ -143,6 +143,7 @@ namespace KSeeM1
             }
             catch (Exception exception)
             {
+                m_NUI = null;
                 MessageBox.Show("Runtime initialization failed.\n" + exception.Message, "Kinect", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
@@ -226,7 +227,8 @@ namespace KSeeM1
         //***********************************************************************************
         private void btnTilt_Click(object sender, RoutedEventArgs e)
         {
-            m_NUI.NuiCamera.ElevationAngle = (int)slTilt.Value;
+            if (m_NUI != null)
+                m_NUI.NuiCamera.ElevationAngle = (int)slTilt.Value;
             Properties.Settings.Default.CameraAngle = slTilt.Value;
             Properties.Settings.Default.Save();
         }
@@ -991,7 +993,7 @@ namespace KSeeM1
             if (distance == 0)
                 return 0;
             else
-                return (byte)(255 - (255 * Math.Max(distance - MinDepthDistance, 0) / MaxDepthDistanceOffset));
+                return (byte)(255 - (255 * Math.Min(Math.Max(distance - MinDepthDistance, 0), MaxDepthDistanceOffset) / MaxDepthDistanceOffset));
         }
         //***********************************************************************************
         // Converts nullable double to string
