@@ -5,7 +5,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Markup;
 using System.Windows.Shapes;
-using System.Threading;
 using System.Windows.Threading;
 using System.IO.Ports;
 using System.ComponentModel;

@@ -57,6 +57,8 @@ namespace KBot.Tests
             tunings.SetTunings(1, -1, 0);
             tunings.SetTunings(1, 0, -1);
             Assert.Equal(15, tunings.Compute(-15).Value, 6);
+            Thread.Sleep(120);
+            Assert.Equal(-5, tunings.Compute(-5).Value, 6);          // 5 - 0.1 / 0.1 s x (-5 + 15)
         }
     }
 }
